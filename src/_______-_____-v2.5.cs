@@ -15,7 +15,7 @@ namespace BrisaVo
     {
         private const string VERSION = "2.5";
 
-        private static readonly string[] Hosts = new string[] { "192.168.1.50", "192.168.1.51" };
+        private static readonly string[] Hosts = (Environment.GetEnvironmentVariable("BRISAVO_HOSTS") ?? "192.168.1.50,192.168.1.51").Split(',');
 
         private Label lblWho;
         private Label lblStatus;
@@ -149,7 +149,7 @@ namespace BrisaVo
 
         private static string HostIp(string l)
         {
-            return l == "G" ? "192.168.1.50" : "192.168.1.51";
+            return l == "G" ? Hosts[0] : Hosts[1];
         }
 
         private static Button MakeButton(string text, int x, int y, int w, int h, bool primary)
@@ -323,7 +323,7 @@ namespace BrisaVo
 
         private static bool ServerReachable()
         {
-            return TcpOk("192.168.1.50") || TcpOk("192.168.1.51");
+            return TcpOk(Hosts[0]) || TcpOk(Hosts[1]);
         }
 
         // ─── process helpers ─────────────────────────────────
@@ -383,8 +383,8 @@ namespace BrisaVo
         // 0 = ok, 1 = wrong credentials, 2 = transport problem (VPN/network)
         private static int AuthCheck(string user, string pass)
         {
-            RunResult r = RunCapture("net", "use \\\\192.168.1.50\\IPC$ /user:" + user + " \"" + pass + "\"");
-            RunHidden("net", "use \\\\192.168.1.50\\IPC$ /delete /y");
+            RunResult r = RunCapture("net", "use \\\\" + Hosts[0] + "\\IPC$ /user:" + user + " \"" + pass + "\"");
+            RunHidden("net", "use \\\\" + Hosts[0] + "\\IPC$ /delete /y");
             if (r.Code == 0) return 0;
             Log("AUTH fail code=" + r.Code + " out=" + r.Output.Replace("\r", " ").Replace("\n", " "));
             string o = r.Output;
@@ -474,7 +474,7 @@ namespace BrisaVo
             RunResult r = RunCapture("net", "use");
             foreach (string line in r.Output.Replace("\r", "").Split(new char[] { '\n' }))
             {
-                if (line.IndexOf("192.168.1.50") < 0 && line.IndexOf("192.168.1.51") < 0)
+                if (line.IndexOf(Hosts[0]) < 0 && line.IndexOf(Hosts[1]) < 0)
                     continue;
                 foreach (string tok in line.Split(new char[] { ' ', '\t' }))
                 {
@@ -485,8 +485,8 @@ namespace BrisaVo
                     }
                 }
             }
-            RunHidden("net", "use \\\\192.168.1.50 /delete /y");
-            RunHidden("net", "use \\\\192.168.1.51 /delete /y");
+            RunHidden("net", "use \\\\" + Hosts[0] + " /delete /y");
+            RunHidden("net", "use \\\\" + Hosts[1] + " /delete /y");
         }
 
         // Cheap check that a specific share is meant to be openable by the signed-in user
@@ -707,8 +707,8 @@ namespace BrisaVo
             }
 
             // lasting per-host credential so every future automatic "net use" just works
-            StoreCred("192.168.1.50", user, pass);
-            StoreCred("192.168.1.51", user, pass);
+            StoreCred(Hosts[0], user, pass);
+            StoreCred(Hosts[1], user, pass);
 
             int got = MapAll(user, pass);
             SaveUser(user);
