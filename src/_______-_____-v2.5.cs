@@ -147,9 +147,9 @@ namespace BrisaVo
 
         // ─── helpers ───────────────────────────────────────────
 
-        private static string HostIp(string l)
+        private static string HostIp(string letter)
         {
-            return l == "G" ? Hosts[0] : Hosts[1];
+            return letter == "G" ? Hosts[0] : Hosts[1];
         }
 
         private static Button MakeButton(string text, int x, int y, int w, int h, bool primary)
@@ -249,7 +249,7 @@ namespace BrisaVo
 
         private void Ui(MethodInvoker a)
         {
-            if (InvokeRequired) Invoke((Delegate)a);
+            if (InvokeRequired) Invoke(a);
             else a();
         }
 
@@ -286,8 +286,8 @@ namespace BrisaVo
                     {
                         if (a.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            string ipv = a.Address.ToString();
-                            if (!ipv.StartsWith("127.")) list.Add(ipv);
+                            string ip = a.Address.ToString();
+                            if (!ip.StartsWith("127.")) list.Add(ip);
                         }
                     }
                 }
@@ -504,7 +504,6 @@ namespace BrisaVo
         private static List<string[]> DiscoverShares(List<string> down)
         {
             List<string[]> list = new List<string[]>();
-            string prefix = "\\" + "\\";   // two backslashes for "net view"
             foreach (string host in Hosts)
             {
                 if (!TcpOk(host))
@@ -512,7 +511,7 @@ namespace BrisaVo
                     down.Add(host);
                     continue;
                 }
-                RunResult r = RunCapture("net", "view " + prefix + host);
+                RunResult r = RunCapture("net", "view \\\\" + host);
                 if (r.Code != 0)
                 {
                     Log("net view fail " + host + " code=" + r.Code);
@@ -895,9 +894,9 @@ namespace BrisaVo
         private static List<string> SubstLiveLetters()
         {
             List<string> live = new List<string>();
-            RunResult out1 = RunCapture("subst", "");
-            if (out1.Code != 0) return live;
-            foreach (string raw in out1.Output.Replace("\r", "").Split(new char[] { '\n' }))
+            RunResult r = RunCapture("subst", "");
+            if (r.Code != 0) return live;
+            foreach (string raw in r.Output.Replace("\r", "").Split(new char[] { '\n' }))
             {
                 string ln = raw.Trim();
                 if (ln.Length < 2 || ln[1] != ':' || ln.IndexOf("=>") < 0) continue;
@@ -934,9 +933,9 @@ namespace BrisaVo
                     if (keep.Count == 0) File.Delete(MirrorsCfg());
                     else
                     {
-                        List<string> outn = new List<string>();
-                        foreach (string[] r in keep) outn.Add(r[0] + "\t" + r[1]);
-                        File.WriteAllText(MirrorsCfg(), String.Join("\r\n", outn.ToArray()) + "\r\n");
+                        List<string> lines = new List<string>();
+                        foreach (string[] r in keep) lines.Add(r[0] + "\t" + r[1]);
+                        File.WriteAllText(MirrorsCfg(), String.Join("\r\n", lines.ToArray()) + "\r\n");
                     }
                 }
                 catch { }
